@@ -1,0 +1,7 @@
+namespace Bidding.Tag.API.Database.Model
+{
+    public class TagRequest : Entity
+    {
+        public string IdSiteFormat { get; set; }
+    }
+}
