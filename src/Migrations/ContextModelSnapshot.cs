@@ -82,6 +82,47 @@ namespace Bidding.Tag.API.Migrations
                     b.ToTable("AdDisplays");
                 });
 
+            modelBuilder.Entity("Bidding.Tag.API.Database.Model.AdUnit", b =>
+                {
+                    b.Property<string>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("text");
+
+                    b.Property<bool>("ActiveCCM")
+                        .HasColumnType("boolean");
+
+                    b.Property<bool>("ActiveDFP")
+                        .HasColumnType("boolean");
+
+                    b.Property<bool>("ActivePrebid")
+                        .HasColumnType("boolean");
+
+                    b.Property<bool>("ActiveTag")
+                        .HasColumnType("boolean");
+
+                    b.Property<bool>("Archived")
+                        .HasColumnType("boolean");
+
+                    b.Property<DateTime>("CreationDate")
+                        .HasColumnType("timestamp without time zone");
+
+                    b.Property<int>("Height")
+                        .HasColumnType("integer");
+
+                    b.Property<string>("IdSiteFormat")
+                        .HasColumnType("text");
+
+                    b.Property<DateTime>("ModificationDate")
+                        .HasColumnType("timestamp without time zone");
+
+                    b.Property<int>("Width")
+                        .HasColumnType("integer");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("AdUnits");
+                });
+
             modelBuilder.Entity("Bidding.Tag.API.Database.Model.Currency", b =>
                 {
                     b.Property<string>("Id")
@@ -137,14 +178,37 @@ namespace Bidding.Tag.API.Migrations
                     b.ToTable("ResponseTimes");
                 });
 
+            modelBuilder.Entity("Bidding.Tag.API.Database.Model.Site", b =>
+                {
+                    b.Property<string>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("text");
+
+                    b.Property<DateTime>("CreationDate")
+                        .HasColumnType("timestamp without time zone");
+
+                    b.Property<DateTime>("ModificationDate")
+                        .HasColumnType("timestamp without time zone");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("Sites");
+                });
+
             modelBuilder.Entity("Bidding.Tag.API.Database.Model.SiteFormat", b =>
                 {
                     b.Property<string>("Id")
                         .ValueGeneratedOnAdd()
                         .HasColumnType("text");
 
+                    b.Property<bool>("Active")
+                        .HasColumnType("boolean");
+
                     b.Property<string>("AdUnitJSON")
                         .HasColumnType("text");
+
+                    b.Property<bool>("Archived")
+                        .HasColumnType("boolean");
 
                     b.Property<decimal>("BidFloor")
                         .HasColumnType("numeric");
@@ -173,10 +237,22 @@ namespace Bidding.Tag.API.Migrations
                     b.Property<string>("FormatTypeName")
                         .HasColumnType("text");
 
+                    b.Property<int>("Height")
+                        .HasColumnType("integer");
+
+                    b.Property<string>("IdDeliveryFormat")
+                        .HasColumnType("text");
+
+                    b.Property<string>("IdDeviceCategory")
+                        .HasColumnType("text");
+
                     b.Property<string>("IdFormatDiffusion")
                         .HasColumnType("text");
 
                     b.Property<string>("IdFormatType")
+                        .HasColumnType("text");
+
+                    b.Property<string>("IdMinPriceCurrency")
                         .HasColumnType("text");
 
                     b.Property<string>("IdSite")
@@ -194,14 +270,23 @@ namespace Bidding.Tag.API.Migrations
                     b.Property<string>("Passback")
                         .HasColumnType("text");
 
+                    b.Property<string>("PlersId")
+                        .HasColumnType("text");
+
                     b.Property<int>("TagRefreshDelaySeconds")
                         .HasColumnType("integer");
 
-                    b.Property<string>("TheBrivavexAdUnitJSON")
+                    b.Property<string>("TargetingsJson")
+                        .HasColumnType("text");
+
+                    b.Property<string>("TheMoneytizerAdUnitJSON")
                         .HasColumnType("text");
 
                     b.Property<string>("VideoContextName")
                         .HasColumnType("text");
+
+                    b.Property<int>("Width")
+                        .HasColumnType("integer");
 
                     b.HasKey("Id");
 

@@ -9,6 +9,8 @@ namespace Bidding.Tag.API.Database.Model
         public DbSet<Currency> Currencies { get; set; }
         public DbSet<TagRequest> TagRequests { get; set; }
         public DbSet<ResponseTime> ResponseTimes { get; set; }
+        public DbSet<Site> Sites { get; set; }
+        public DbSet<AdUnit> AdUnits { get; set; }
 
         public Context(DbContextOptions<Context> options) : base(options)
         {

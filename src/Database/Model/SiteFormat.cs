@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Bidding.Tag.API.Database.Model
 {
@@ -22,5 +23,18 @@ namespace Bidding.Tag.API.Database.Model
         public string IdVideoContext { get; set; }
         public string VideoContextName { get; set; }
         public string IdSite { get; set; }
+        public bool Active { get; set; }
+        public bool Archived { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public string IdDeliveryFormat { get; set; }
+        public string IdDeviceCategory { get; set; }
+        public string PlersId { get; set; }
+        [NotMapped]
+        public string Targetings { get; set; }
+        public string TargetingsJson { get; set; }
+        [NotMapped]
+        public Currency MinPriceCurenccy { get; set; }
+        public string IdMinPriceCurrency { get; set; }
     }
 }

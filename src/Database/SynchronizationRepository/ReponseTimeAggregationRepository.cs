@@ -1,4 +1,5 @@
 using Biding.Database.Models;
+using Context = Bidding.Tag.API.Database.Model.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Npgsql;

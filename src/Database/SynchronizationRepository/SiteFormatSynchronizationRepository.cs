@@ -33,7 +33,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                         Id = t.SiteFormats.LastOrDefault().Id,
                         IdSite = t.SiteFormats.LastOrDefault().IdSite,
                         Name = t.SiteFormats.LastOrDefault().Name,
-                        AdUnit = t.SiteFormats.LastOrDefault().AdUnit,
+                        AdUnitJSON = t.SiteFormats.LastOrDefault().AdUnit,
                         Active = t.SiteFormats.LastOrDefault().Active,
                         Archived = t.SiteFormats.LastOrDefault().Archived,
                         Width = t.SiteFormats.LastOrDefault().Width,
@@ -42,7 +42,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                         IdVideoContext = t.SiteFormats.LastOrDefault().IdVideoContext,
                         IdDeliveryFormat = t.SiteFormats.LastOrDefault().IdDeliveryFormat,
                         IdDeviceCategory = t.SiteFormats.LastOrDefault().IdDeviceCategory,
-                        MinPrice = t.SiteFormats.LastOrDefault().MinPrice,
+                        BidFloor = t.SiteFormats.LastOrDefault().MinPrice,
                         PlersId = t.SiteFormats.LastOrDefault().PlersId,
                         Targetings = t.SiteFormats.LastOrDefault().Targetings,
                         CreationDate = t.SiteFormats.LastOrDefault().CreationDate,
@@ -53,7 +53,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                             Id = t.Id,
                             IdSite = t.IdSite,
                             Name = t.Name,
-                            AdUnit = t.AdUnit,
+                            AdUnitJSON = t.AdUnitJSON,
                             Active = t.Active,
                             Archived = t.Archived,
                             Width = t.Width,
@@ -62,7 +62,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                             IdVideoContext = t.IdVideoContext,
                             IdDeliveryFormat = t.IdDeliveryFormat,
                             IdDeviceCategory = t.IdDeviceCategory,
-                            MinPrice = t.MinPrice,
+                            BidFloor = t.BidFloor,
                             PlersId = t.PlersId,
                             TargetingsJson = t.Targetings == null ? "" : t.Targetings.ToString(),
                             CreationDate = t.CreationDate,
@@ -124,7 +124,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                                         await context.SiteFormats.AddAsync(tag);
                                         await context.SaveChangesAsync();
                                         siteFormatCounter = siteFormatCounter + 1;
-                                        JObject joAdUnit = JObject.Parse(tag.AdUnit);
+                                        JObject joAdUnit = JObject.Parse(tag.AdUnitJSON);
 
                                         if (joAdUnit.ContainsKey("sizes"))
                                         {

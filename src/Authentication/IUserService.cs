@@ -1,0 +1,6 @@
+namespace Bidding.Tag.API.Authentication
+{
+    public interface IUserService
+    {
+    }
+}

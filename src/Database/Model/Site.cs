@@ -1,0 +1,6 @@
+namespace Bidding.Tag.API.Database.Model
+{
+    public class Site : Entity
+    {
+    }
+}
