@@ -25,7 +25,7 @@ namespace Bidding.Tag.API.Tests
                 tables.Select(t => (string)t[0]).ToHashSet());
 
             var swagger = await Service.Client.GetStringAsync("/swagger/v1/swagger.json");
-            Assert.Contains("\"openapi\"", swagger);
+            Assert.Contains("\"/SiteFormat/{id}\"", swagger);
             Assert.True((await Service.Client.GetAsync("/swagger/index.html")).IsSuccessStatusCode);
 
             var request = new HttpRequestMessage(HttpMethod.Get, "/swagger/v1/swagger.json");

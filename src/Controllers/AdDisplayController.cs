@@ -1,0 +1,26 @@
+using Bidding.Tag.API.Database.Model;
+using Bidding.Tag.API.Database.Repository;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using System.Threading.Tasks;
+
+namespace Bidding.Tag.API.Controllers
+{
+    [ApiController]
+    [Route("[controller]")]
+    public class AdDisplayController : ControllerBase
+    {
+        private readonly IDbContextFactory<Context> ContextFactory;
+
+        public AdDisplayController(IDbContextFactory<Context> contextFactory)
+        {
+            ContextFactory = contextFactory;
+        }
+
+        [HttpPost]
+        public async Task Post(AdDisplay adDisplay)
+        {
+            await new AdDisplayRepository(ContextFactory).Save(adDisplay);
+        }
+    }
+}
