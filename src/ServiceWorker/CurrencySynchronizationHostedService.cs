@@ -54,12 +54,12 @@ namespace Bidding.Tag.API.ServiceWorker
                     // Wait blocks this timer thread; a failed task surfaces as an
                     // AggregateException caught below, so one bad run never stops later ones.
                     currencySynchronization.UpdateCurrenciesFromSource().Wait();
-                    Logger.LogInformation("Tags synchronization succeded");
+                    Logger.LogInformation("Currencies synchronization succeded");
                 }
             }
             catch (Exception exception)
             {
-                Logger.LogError(exception, "Throw exception during tag synchronization");
+                Logger.LogError(exception, "Throw exception during currencies synchronization");
             }
         }
         private void DoWork(object? state)

@@ -61,7 +61,7 @@ namespace Bidding.Tag.API.ServiceWorker
             }
             catch (Exception exception)
             {
-                Logger.LogError(exception, "Error during AdDisplays sending");
+                Logger.LogError(exception, "Error during tag requests sending");
             }
         }
 

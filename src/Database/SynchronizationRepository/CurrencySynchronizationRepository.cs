@@ -60,7 +60,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                                 }
                             }
 
-                            Logger.LogInformation("Add " + currencyCounter + " SiteFormats");
+                            Logger.LogInformation("Add " + currencyCounter + " Currencies");
                         }
                     }
                 }

@@ -30,23 +30,23 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                 {
                     var sourceTags = await biddingContext.Tags.Where(t => t.State != Biding.Database.Models.TagState.Archived && t.SiteFormats != null && t.SiteFormats.Count() > 0).Select(t => new Bidding.Tag.API.Database.Model.SiteFormat
                     {
-                        Id = t.SiteFormats.LastOrDefault().Id,
-                        IdSite = t.SiteFormats.LastOrDefault().IdSite,
-                        Name = t.SiteFormats.LastOrDefault().Name,
-                        AdUnitJSON = t.SiteFormats.LastOrDefault().AdUnit,
-                        Active = t.SiteFormats.LastOrDefault().Active,
-                        Archived = t.SiteFormats.LastOrDefault().Archived,
-                        Width = t.SiteFormats.LastOrDefault().Width,
-                        Height = t.SiteFormats.LastOrDefault().Height,
-                        IdFormatType = t.SiteFormats.LastOrDefault().IdFormatType,
-                        IdVideoContext = t.SiteFormats.LastOrDefault().IdVideoContext,
-                        IdDeliveryFormat = t.SiteFormats.LastOrDefault().IdDeliveryFormat,
-                        IdDeviceCategory = t.SiteFormats.LastOrDefault().IdDeviceCategory,
-                        BidFloor = t.SiteFormats.LastOrDefault().MinPrice,
-                        PlersId = t.SiteFormats.LastOrDefault().PlersId,
-                        Targetings = t.SiteFormats.LastOrDefault().Targetings,
-                        CreationDate = t.SiteFormats.LastOrDefault().CreationDate,
-                        ModificationDate = t.SiteFormats.LastOrDefault().ModificationDate
+                        Id = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().Id,
+                        IdSite = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().IdSite,
+                        Name = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().Name,
+                        AdUnitJSON = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().AdUnit,
+                        Active = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().Active,
+                        Archived = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().Archived,
+                        Width = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().Width,
+                        Height = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().Height,
+                        IdFormatType = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().IdFormatType,
+                        IdVideoContext = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().IdVideoContext,
+                        IdDeliveryFormat = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().IdDeliveryFormat,
+                        IdDeviceCategory = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().IdDeviceCategory,
+                        BidFloor = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().MinPrice,
+                        PlersId = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().PlersId,
+                        Targetings = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().Targetings,
+                        CreationDate = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().CreationDate,
+                        ModificationDate = t.SiteFormats.OrderBy(sf => sf.CreationDate).LastOrDefault().ModificationDate
                     }).Select(t =>
                         new Bidding.Tag.API.Database.Model.SiteFormat
                         {
@@ -78,6 +78,9 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
 
                             foreach (var tag in sourceTags)
                             {
+                                // Drops what an earlier tag staged and did not save (the removal of its site's
+                                // formats when its own was already there), so a later SaveChanges skips it.
+                                context.ChangeTracker.Clear();
                                 deliveryFormatExist = await biddingContext.DeliveryFormats.Where(d => d.Id == tag.IdDeliveryFormat).AnyAsync();
                                 deviceCategoryExist = await biddingContext.DeviceCategories.Where(d => d.Id == tag.IdDeviceCategory).AnyAsync();
 
