@@ -45,7 +45,7 @@ namespace Bidding.Tag.API
             {
                 var AspNetCoreEnv = System.Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
                 // Without ASPNETCORE_ENVIRONMENT nothing is registered, and the throw below lands
-                // in the catch, which logs it and does not rethrow.
+                // in the catch, which logs it and rethrows, so the start fails.
                 if (AspNetCoreEnv is not null)
                 {
                     string environmentFileName = "appsettings.json";
@@ -120,6 +120,7 @@ namespace Bidding.Tag.API
             {
                 //NLog: catch setup errors
                 logger.Error(exception, "Throw Exception in bidding-tag-api");
+                throw;
             }
         }
 

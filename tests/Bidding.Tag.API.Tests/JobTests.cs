@@ -53,7 +53,7 @@ namespace Bidding.Tag.API.Tests
         [Fact]
         public async Task SendTagRequestsCountsThePastHoursPerSiteFormat()
         {
-            Local($@"INSERT INTO ""TagRequests"" VALUES ('count-1','count-sf',{LastHours},{LastHours}), ('count-2','count-sf',{LastHours},{LastHours}), ('count-3','count-sf',{ThisHour},{ThisHour})");
+            Local($@"INSERT INTO ""TagRequests"" VALUES ('count-1','count-sf',{LastHours},{LastHours}), ('count-2','count-sf',{LastHours},{LastHours}), ('count-3','count-sf',{ThisHour},{ThisHour}), ('count-4',NULL,{LastHours},{LastHours})");
             await Service.RunJob<SendTagRequestsHostedService>();
 
             Assert.Equal(new object[] { 2, true }, Assert.Single(MotherRows(
@@ -64,11 +64,11 @@ namespace Bidding.Tag.API.Tests
         [Fact]
         public async Task SendResponseTimesAveragesThePastHoursPerSiteAndBidder()
         {
-            Local($@"INSERT INTO ""ResponseTimes"" VALUES ('mean-1','appnexus',100,'mean-site',{LastHours},{LastHours}), ('mean-2','appnexus',201,'mean-site',{LastHours},{LastHours}), ('mean-3','rubicon',80,'mean-site',{LastHours},{LastHours})");
+            Local($@"INSERT INTO ""ResponseTimes"" VALUES ('mean-1','appnexus',100,'mean-site',{LastHours},{LastHours}), ('mean-2','appnexus',201,'mean-site',{LastHours},{LastHours}), ('mean-3','rubicon',80,'mean-site',{LastHours},{LastHours}), ('mean-4',NULL,60,'mean-site',{LastHours},{LastHours})");
             await Service.RunJob<SendResponseTimesHostedService>();
 
             var means = MotherRows(@"SELECT ""BidderCode"",""Delay"" FROM ""ResponseTimes"" WHERE ""IdSite"" = 'mean-site' ORDER BY ""BidderCode""");
-            Assert.Equal(new[] { new object[] { "appnexus", 150.5m }, new object[] { "rubicon", 80m } }, means);
+            Assert.Equal(new[] { new object[] { "", 60m }, new object[] { "appnexus", 150.5m }, new object[] { "rubicon", 80m } }, means);
             Assert.Empty(LocalRows(@"SELECT ""Id"" FROM ""ResponseTimes"" WHERE ""IdSite"" = 'mean-site'"));
         }
 
@@ -121,6 +121,20 @@ namespace Bidding.Tag.API.Tests
             Assert.Equal(new object[] { "1", "nodf-dc", "nodf-ft", "" }, Assert.Single(LocalRows(
                 @"SELECT ""IdDeliveryFormat"",""IdDeviceCategory"",""IdFormatType"",""IdVideoContext"" FROM ""SiteFormats"" WHERE ""Id"" = 'nodf-sf'")));
             Assert.Empty(LocalRows(@"SELECT ""Id"" FROM ""SiteFormats"" WHERE ""Id"" = 'nosite-sf'"));
+        }
+
+        [Fact]
+        public async Task SiteFormatSynchronizationKeepsEveryTagOfASiteRemovesItsStaleFormatsAndAcceptsNullSizes()
+        {
+            Local(@"INSERT INTO ""Sites"" VALUES ('two-site',now(),now());
+                INSERT INTO ""SiteFormats""(""Id"",""IdSite"",""BidFloor"",""DemoMode"",""DemoWidth"",""DemoHeight"",""TagRefreshDelaySeconds"",""Cmp"",""Active"",""Archived"",""Width"",""Height"",""CreationDate"",""ModificationDate"")
+                VALUES ('two-stale','two-site',0,false,0,0,0,false,true,false,1,1,now(),now())");
+            Mother(@"INSERT INTO ""Tags"" VALUES ('two-tag-a',0), ('two-tag-b',0);" + MotherSiteFormat + @"
+                ('two-a','two-tag-a','two-site','A','{""sizes"":null}',true,false,300,250,'1','','1','1',0,'p','',now(),now()),
+                ('two-b','two-tag-b','two-site','B','{""sizes"":null}',true,false,300,250,'1','','1','1',0,'p','',now(),now())");
+            await Service.RunJob<SiteFormatSynchronizationHostedService>();
+
+            Assert.Equal(new[] { new object[] { "two-a" }, new object[] { "two-b" } }, LocalRows(@"SELECT ""Id"" FROM ""SiteFormats"" WHERE ""IdSite"" = 'two-site' ORDER BY ""Id"""));
         }
     }
 }

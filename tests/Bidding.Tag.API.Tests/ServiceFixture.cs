@@ -24,7 +24,7 @@ namespace Bidding.Tag.API.Tests
         public const string Server = "Host=127.0.0.1;Port=5432;Username=postgres;Database=";
         public const string Local = Server + "bidding_tag_test";
         public const string Mother = Server + "biding_test";
-        public static readonly MemoryTarget Log = new() { Layout = "${logger}|${message} ${exception}" };
+        public static readonly LogLines Log = new() { Layout = "${logger}|${message} ${exception}" };
 
         public IHost Host { get; }
         public HttpClient Client { get; }
@@ -78,7 +78,7 @@ namespace Bidding.Tag.API.Tests
 
         // A run of a timed job logs "Begin ..." and then one closing line, success or error.
         static int Runs(Type service) =>
-            Log.Logs.ToArray().Count(l => l.StartsWith(service.FullName + "|") && !l.Contains("|Begin "));
+            Log.Lines().Count(l => l.StartsWith(service.FullName + "|") && !l.Contains("|Begin "));
 
         static void WaitForRuns(Type service, int runs)
         {
@@ -99,6 +99,25 @@ namespace Bidding.Tag.API.Tests
         {
             Host.StopAsync().Wait();
             Host.Dispose();
+        }
+    }
+
+    // The jobs log from their own threads while a test reads, so lines are kept and copied under
+    // one lock (MemoryTarget's list is not safe to copy while a line is added).
+    public class LogLines : TargetWithLayout
+    {
+        readonly List<string> lines = new();
+
+        protected override void Write(LogEventInfo logEvent)
+        {
+            lock (lines)
+                lines.Add(RenderLogEvent(Layout, logEvent));
+        }
+
+        public string[] Lines()
+        {
+            lock (lines)
+                return lines.ToArray();
         }
     }
 

@@ -39,8 +39,8 @@ namespace Bidding.Tag.API.Tests
             Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", null);
             try
             {
-                Assert.ThrowsAny<InvalidOperationException>(() => ServiceFixture.StartHost());
-                Assert.Contains(ServiceFixture.Log.Logs, l => l.Contains("Fatal error: environment not found"));
+                Assert.Equal("Fatal error: environment not found", Assert.ThrowsAny<Exception>(() => ServiceFixture.StartHost()).Message);
+                Assert.Contains(ServiceFixture.Log.Lines(), l => l.Contains("Fatal error: environment not found"));
             }
             finally
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Bidding.Tag.API.Database.Model;
@@ -67,7 +68,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                             int isRefreshOrdinal = reader.GetOrdinal("IsRefresh");
 
                             while (await reader.ReadAsync())
-                                adDisplaysSums.Add(new AdDisplaysSum() { Id = Guid.NewGuid().ToString(), CreationDate = DateTime.ParseExact(reader.GetString(creationDateOrdinal), "dd/MM/yyyy HH:mm:ss", null), BidderCode = reader.IsDBNull(bidderCodeOrdinal) ? "" : reader.GetString(bidderCodeOrdinal), BidFloor = reader.GetDecimal(bidFloorOrdinal), BidRequests = !reader.GetBoolean(isRefreshOrdinal) ? reader.GetInt32(bidRequestsOrdinal) : 0, PrebidBidRequests = reader.GetInt32(bidRequestsOrdinal), Impressions = reader.GetDecimal(totalCPMOrdinal) != 0 && !reader.GetBoolean(isRefreshOrdinal) ? reader.GetInt32(bidRequestsOrdinal) : 0, PrebidImpressions = reader.GetDecimal(totalCPMOrdinal) != 0 ? reader.GetInt32(bidRequestsOrdinal) : 0, Currency = reader.IsDBNull(currencyOrdinal) ? "" : reader.GetString(currencyOrdinal), Height = reader.GetInt32(heightOrdinal), Width = reader.GetInt32(widthOrdinal), IdSiteFormat = reader.IsDBNull(idSiteFormatOrdinal) ? "" : reader.GetString(idSiteFormatOrdinal), Mediatype = reader.IsDBNull(mediatypeOrdinal) ? "" : reader.GetString(mediatypeOrdinal), NetRevenue = reader.GetBoolean(netRevenueOrdinal), StatusMessage = reader.IsDBNull(statusMessageOrdinal) ? "" : reader.GetString(statusMessageOrdinal), TotalCPM = reader.GetDecimal(totalCPMOrdinal), Failed = reader.GetBoolean(failedOrdinal) });
+                                adDisplaysSums.Add(new AdDisplaysSum() { Id = Guid.NewGuid().ToString(), CreationDate = DateTime.ParseExact(reader.GetString(creationDateOrdinal), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture), BidderCode = reader.IsDBNull(bidderCodeOrdinal) ? "" : reader.GetString(bidderCodeOrdinal), BidFloor = reader.GetDecimal(bidFloorOrdinal), BidRequests = !reader.GetBoolean(isRefreshOrdinal) ? reader.GetInt32(bidRequestsOrdinal) : 0, PrebidBidRequests = reader.GetInt32(bidRequestsOrdinal), Impressions = reader.GetDecimal(totalCPMOrdinal) != 0 && !reader.GetBoolean(isRefreshOrdinal) ? reader.GetInt32(bidRequestsOrdinal) : 0, PrebidImpressions = reader.GetDecimal(totalCPMOrdinal) != 0 ? reader.GetInt32(bidRequestsOrdinal) : 0, Currency = reader.IsDBNull(currencyOrdinal) ? "" : reader.GetString(currencyOrdinal), Height = reader.GetInt32(heightOrdinal), Width = reader.GetInt32(widthOrdinal), IdSiteFormat = reader.IsDBNull(idSiteFormatOrdinal) ? "" : reader.GetString(idSiteFormatOrdinal), Mediatype = reader.IsDBNull(mediatypeOrdinal) ? "" : reader.GetString(mediatypeOrdinal), NetRevenue = reader.GetBoolean(netRevenueOrdinal), StatusMessage = reader.IsDBNull(statusMessageOrdinal) ? "" : reader.GetString(statusMessageOrdinal), TotalCPM = reader.GetDecimal(totalCPMOrdinal), Failed = reader.GetBoolean(failedOrdinal) });
 
                             if (adDisplaysSums != null && adDisplaysSums.Count() > 0)
                             {

@@ -47,6 +47,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
 
                             var currenciesperserved = await context.Currencies.Where(c => c.Day.Date < now.Date).ToListAsync();
                             context.RemoveRange(currenciesperserved);
+                            await context.SaveChangesAsync();
 
                             var currencyCounter = 0;
                             foreach (var cur in sourceCurrencies)

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -61,9 +62,9 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                                 responseTimes.Add(new ResponseTime()
                                 {
                                     Id = Guid.NewGuid().ToString(),
-                                    CreationDate = DateTime.ParseExact(reader.GetString(creationDateOrdinal), "dd/MM/yyyy HH:mm:ss", null),
-                                    IdSite = reader.GetString(idSiteOrdinal),
-                                    BidderCode = reader.GetString(bidderCodeOrdinal),
+                                    CreationDate = DateTime.ParseExact(reader.GetString(creationDateOrdinal), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture),
+                                    IdSite = reader.IsDBNull(idSiteOrdinal) ? "" : reader.GetString(idSiteOrdinal),
+                                    BidderCode = reader.IsDBNull(bidderCodeOrdinal) ? "" : reader.GetString(bidderCodeOrdinal),
                                     Delay = reader.GetDecimal(delayOrdinal)
                                 });
                             }

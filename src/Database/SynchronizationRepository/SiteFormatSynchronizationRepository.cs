@@ -75,12 +75,10 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                         if(sourceTags != null && sourceTags.Any())
                         {
                             bool deliveryFormatExist = false, deviceCategoryExist = false, videoContextExist = false, formatTypeExist = false;
+                            var sourceIds = sourceTags.Select(t => t.Id).ToList();
 
                             foreach (var tag in sourceTags)
                             {
-                                // Drops what an earlier tag staged and did not save (the removal of its site's
-                                // formats when its own was already there), so a later SaveChanges skips it.
-                                context.ChangeTracker.Clear();
                                 deliveryFormatExist = await biddingContext.DeliveryFormats.Where(d => d.Id == tag.IdDeliveryFormat).AnyAsync();
                                 deviceCategoryExist = await biddingContext.DeviceCategories.Where(d => d.Id == tag.IdDeviceCategory).AnyAsync();
 
@@ -105,8 +103,9 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                                     tag.IdFormatType = "1";
 
                                 Logger.LogInformation("Remove siteformats");
-                                var anciensSiteFormat = await context.SiteFormats.Where(c => c.IdSite == tag.IdSite).ToListAsync();
+                                var anciensSiteFormat = await context.SiteFormats.Where(c => c.IdSite == tag.IdSite && !sourceIds.Contains(c.Id)).ToListAsync();
                                 context.RemoveRange(anciensSiteFormat);
+                                await context.SaveChangesAsync();
 
                                 var siteFormatCounter = 0; var adUnitCounter = 0;
 
@@ -139,7 +138,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                                                 sizes.Insert(1, tag.Height);
                                             }
 
-                                            for (int i = 0; i + 1 < sizes.Count; i++)
+                                            for (int i = 0; sizes != null && i + 1 < sizes.Count; i++)
                                             {
                                                 if ((i % 2) != 0)
                                                     continue;

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -61,8 +62,8 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                                 tagRequests.Add(new TagRequest()
                                 {
                                     Id = Guid.NewGuid().ToString(),
-                                    CreationDate = DateTime.ParseExact(reader.GetString(creationDateOrdinal), "dd/MM/yyyy HH:mm:ss", null),
-                                    IdSiteFormat = reader.GetString(idSiteFormatOrdinal),
+                                    CreationDate = DateTime.ParseExact(reader.GetString(creationDateOrdinal), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture),
+                                    IdSiteFormat = reader.IsDBNull(idSiteFormatOrdinal) ? "" : reader.GetString(idSiteFormatOrdinal),
                                     Count = reader.GetInt32(countOrdinal)
                                 });
                             }
