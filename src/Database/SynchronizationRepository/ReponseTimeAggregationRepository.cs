@@ -38,7 +38,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                     {
                         cmd.CommandText = @"CREATE TEMPORARY TABLE ""ResponseTimesTemp"" ( ""Id"" text COLLATE pg_catalog.""default"" NOT NULL, ""CreationDate"" timestamp without time zone NOT NULL, ""ModificationDate"" timestamp without time zone NOT NULL, ""CreationIdUser"" text COLLATE pg_catalog.""default"", ""ModificationIdUser"" text COLLATE pg_catalog.""default"", ""BidderCode"" text COLLATE pg_catalog.""default"", ""IdSite"" text COLLATE pg_catalog.""default"", ""Delay"" numeric NOT NULL, CONSTRAINT ""PK_ResponseTimesTemp"" PRIMARY KEY(""Id"") ) ";
                         if (cmd.Connection.State != ConnectionState.Open) { await cmd.Connection.OpenAsync(); }
-                        int rows = await cmd.ExecuteNonQueryAsync();
+                        await cmd.ExecuteNonQueryAsync();
 
                         cmd.CommandText = @"INSERT INTO ""ResponseTimesTemp""( ""Id"", ""IdSite"", ""BidderCode"", ""Delay"", ""CreationDate"", ""ModificationDate"") SELECT ""Id"", ""IdSite"", ""BidderCode"", ""Delay"", ""CreationDate"", ""ModificationDate"" FROM public.""ResponseTimes"" WHERE ""CreationDate"" < (TO_TIMESTAMP(TO_CHAR(timezone('utc', now()), 'dd/mm/yyyy HH24:00:00'),'dd/mm/yyyy HH24:00:00'));";
                         if (limit > 0)

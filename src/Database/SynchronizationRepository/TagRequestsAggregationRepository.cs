@@ -39,7 +39,7 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                     {
                         cmd.CommandText = @"CREATE TEMPORARY TABLE ""TagRequestsTemp"" ( ""Id"" text COLLATE pg_catalog.""default"" NOT NULL, ""CreationDate"" timestamp without time zone NOT NULL, ""ModificationDate"" timestamp without time zone NOT NULL, ""CreationIdUser"" text COLLATE pg_catalog.""default"", ""ModificationIdUser"" text COLLATE pg_catalog.""default"", ""IdSiteFormat"" text COLLATE pg_catalog.""default"", CONSTRAINT ""PK_TagRequestsTemp"" PRIMARY KEY(""Id"") ) ";
                         if (cmd.Connection.State != ConnectionState.Open) { await cmd.Connection.OpenAsync(); }
-                        int rows = await cmd.ExecuteNonQueryAsync();
+                        await cmd.ExecuteNonQueryAsync();
 
                         cmd.CommandText = @"INSERT INTO ""TagRequestsTemp""( ""Id"", ""IdSiteFormat"", ""CreationDate"", ""ModificationDate"") SELECT ""Id"", ""IdSiteFormat"", ""CreationDate"", ""ModificationDate"" FROM public.""TagRequests"" WHERE ""CreationDate"" < (TO_TIMESTAMP(TO_CHAR(timezone('utc', now()), 'dd/mm/yyyy HH24:00:00'),'dd/mm/yyyy HH24:00:00'));";
                         if (limit > 0)
