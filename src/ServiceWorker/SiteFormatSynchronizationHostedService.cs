@@ -49,10 +49,10 @@ namespace Bidding.Tag.API.ServiceWorker
                     var dbContextFactoryBiding = scope.ServiceProvider.GetService<IDbContextFactory<BidingContext>>();
                     var dbContextFactory = scope.ServiceProvider.GetService<IDbContextFactory<Database.Model.Context>>();
                     var logger = scope.ServiceProvider.GetService<ILogger<SiteFormatSynchronizationRepository>>();
-                    SiteFormatSynchronizationRepository AdvertiserSynchronization = new(dbContextFactory, dbContextFactoryBiding, logger);
+                    SiteFormatSynchronizationRepository siteFormatSynchronization = new(dbContextFactory, dbContextFactoryBiding, logger);
                     // Wait makes the callback finish only after the update; a failure becomes an
                     // AggregateException that the catch handles.
-                    AdvertiserSynchronization.UpdateSiteFormatsFromSource().Wait();
+                    siteFormatSynchronization.UpdateSiteFormatsFromSource().Wait();
                     Logger.LogInformation("Tags synchronization succeded");
                 }
             }

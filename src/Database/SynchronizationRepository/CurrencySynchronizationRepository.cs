@@ -27,8 +27,8 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
             {
                 using (var biddingContext = this.BiddingContextFactory.CreateDbContext())
                 {
-                    var now = DateTime.UtcNow.AddDays(-3);
-                    var sourceCurrencies = await biddingContext.Currencies.Where(cur => cur.Day.Date >= now.Date)
+                    var threeDaysAgo = DateTime.UtcNow.AddDays(-3);
+                    var sourceCurrencies = await biddingContext.Currencies.Where(cur => cur.Day.Date >= threeDaysAgo.Date)
                         .Select(cur => new Bidding.Tag.API.Database.Model.Currency {
                             Id = cur.Id,
                             Base = cur.Base,
@@ -45,8 +45,8 @@ namespace Bidding.Tag.API.Database.SynchronizationRepository
                         {
                             Logger.LogInformation("Remove currencies");
 
-                            var currenciesperserved = await context.Currencies.Where(c => c.Day.Date < now.Date).ToListAsync();
-                            context.RemoveRange(currenciesperserved);
+                            var oldCurrencies = await context.Currencies.Where(c => c.Day.Date < threeDaysAgo.Date).ToListAsync();
+                            context.RemoveRange(oldCurrencies);
                             await context.SaveChangesAsync();
 
                             var currencyCounter = 0;
